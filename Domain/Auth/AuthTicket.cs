@@ -1,0 +1,6 @@
+namespace CustomerDashboard.Domain.Auth;
+
+public class AuthTicket
+{
+    public string IdToken { get; set; }
+}

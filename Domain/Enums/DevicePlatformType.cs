@@ -1,0 +1,6 @@
+namespace CustomerDashboard.Domain.Enums;
+
+public enum DevicePlatformType
+{
+    Browser
+}

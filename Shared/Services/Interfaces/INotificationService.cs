@@ -1,0 +1,5 @@
+namespace CustomerDashboard.Shared.Services.Interfaces;
+
+public interface INotificationService
+{
+}
