@@ -31,7 +31,7 @@ app.MapGet("authorize", (string redirect_uri, string? ui_locales, string? id_tok
     string Field(string name, string? value) =>
         $"<p><label>{name} <input name=\"{name}\" value=\"{WebUtility.HtmlEncode(value)}\"></label></p>";
     return Results.Content($"""
-        <!DOCTYPE html><title>Sign in</title><form method="post">
+        <!DOCTYPE html><title>Sign in</title><link rel="icon" href="data:,"><form method="post">
         <input type="hidden" name="redirect_uri" value="{WebUtility.HtmlEncode(redirect_uri)}">
         {Field("email", hint.GetValueOrDefault("email"))}{Field("name", hint.GetValueOrDefault("name"))}
         {Field("customer_id", hint.GetValueOrDefault("customer_id"))}

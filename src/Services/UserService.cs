@@ -196,6 +196,11 @@ public class UserService : IUserService
                 navigationManager.NavigateTo("", true);
             }
         }
+        else
+        {
+            // The stored choice is the user's locale, so saving the user does not undo it.
+            user.Locale = currentCulture;
+        }
     }
 
     public async Task EditProfileAsync()
