@@ -1,0 +1,121 @@
+using System.Globalization;
+using Bunit;
+using CustomerDashboard.Client;
+using CustomerDashboard.Client.Pages;
+using CustomerDashboard.Domain.Models;
+using CustomerDashboard.Shared.Services.Interfaces;
+using CustomerDashboard.Shared.Shared;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+
+namespace CustomerDashboard.Tests;
+
+public class SignInTests
+{
+    [Fact]
+    public async Task Start_RestoresStoredTicket_PostsUserWithBearerAndRaisesUserAuthenticated()
+    {
+        using var app = new TestApp();
+        User authenticated = null;
+        app.Get<IUserService>().UserAuthenticated += user => authenticated = user;
+
+        var idToken = await app.SignInAsync();
+
+        await TestApp.WaitUntil(() => authenticated is not null);
+        Assert.Equal(("a@example.com", "Ann", "c1"), (authenticated.Email, authenticated.Name, authenticated.CustomerId));
+        var post = app.Http.Requests.Single(x => x.Url == "/api/Users");
+        Assert.Contains("\"name\":\"Ann\"", post.Body);
+        Assert.Equal($"Bearer {idToken}", post.Authorization);
+    }
+
+    [Fact]
+    public async Task Start_WithExpiredTicket_CountsAsSignedOutAndAnnouncesNothing()
+    {
+        using var app = new TestApp();
+        var announced = false;
+        app.Get<AuthenticationStateProvider>().AuthenticationStateChanged += _ => announced = true;
+
+        await app.SignInAsync(TimeSpan.FromMinutes(-1));
+
+        Assert.False(await app.Get<IUserService>().IsUserAuthenticatedAsync());
+        Assert.False(announced);
+    }
+
+    [Fact]
+    public void SignedOutUserOnHome_GoesThroughLoginToSignInServiceWithCulture()
+    {
+        using var app = new TestApp();
+        app.Js.Storage["locale"] = "en";
+
+        app.Render<App>();
+
+        Assert.Equal("http://auth/authorize?redirect_uri=http%3A%2F%2Flocalhost%2Flogin&ui_locales=en", app.Navigation.Uri);
+    }
+
+    [Fact]
+    public void LoginWithUiLocales_SignsInWithThatLanguage()
+    {
+        using var app = new TestApp();
+        app.Navigation.NavigateTo("login?ui_locales=de");
+
+        app.Render<Login>();
+
+        Assert.EndsWith("ui_locales=de", app.Navigation.Uri);
+    }
+
+    [Fact]
+    public void LoginWithIdToken_StoresTicketAndReloadsHome()
+    {
+        using var app = new TestApp();
+        app.Navigation.NavigateTo("login?id_token=a.b.");
+
+        app.Render<Login>();
+
+        Assert.Contains("\"a.b.\"", app.Js.Storage["auth-ticket"]);
+        Assert.Equal("http://localhost/", app.Navigation.Uri);
+    }
+
+    [Fact]
+    public async Task SignOut_ClearsTicketAndSendsUserToLogin()
+    {
+        using var app = new TestApp();
+        await app.SignInAsync();
+        await TestApp.WaitUntil(() => app.Get<IUserService>().IsUserAuthenticated());
+
+        await app.Get<IUserService>().SignOutAsync();
+
+        Assert.False(app.Js.Storage.ContainsKey("auth-ticket"));
+        await TestApp.WaitUntil(() => app.Navigation.Uri == "http://localhost/login");
+    }
+
+    [Fact]
+    public async Task Layout_ShowsUserNameAndEditProfileGoesToSignInServiceWithHint()
+    {
+        using var app = new TestApp();
+        await app.SignInAsync();
+        var layout = app.Render<CascadingAuthenticationState>(parameters =>
+            parameters.AddChildContent<MainLayout>(layout => layout.Add(x => x.Body, (RenderFragment)null)));
+
+        Assert.Equal("Ann", layout.Find(".user-name").TextContent);
+        layout.FindAll("button").Single(x => x.TextContent == "Edit profile").Click();
+
+        Assert.StartsWith("http://auth/authorize?redirect_uri=http%3A%2F%2Flocalhost%2Flogin&id_token_hint=ey", app.Navigation.Uri);
+    }
+
+    [Theory]
+    [InlineData("http://x/login?a=1&ID_TOKEN=t", "id_token", "t")]
+    [InlineData("http://x/login?a=1?id_token=t", "id_token", "t")]
+    [InlineData("http://x/login?id_token=t=", "id_token", "")]
+    [InlineData("http://x/login?flag", "flag", "")]
+    [InlineData("http://x/login?a=1", "id_token", null)]
+    public void QueryStringHelpers_ReadVariableAfterLastQuestionMark(string url, string name, string expected)
+    {
+        Assert.Equal(expected, QueryStringHelpers.GetUrlVariable(url, name));
+    }
+
+    [Fact]
+    public void QueryStringHelpers_RepeatedKeyThrows()
+    {
+        Assert.Throws<ArgumentException>(() => QueryStringHelpers.GetUrlVariables("http://x/?a=1&a=2"));
+    }
+}
