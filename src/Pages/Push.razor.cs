@@ -43,8 +43,8 @@ public partial class Push
 
     private async Task SetActiveAsync(bool active)
     {
-        await AppService.SetSubscriptionStateAsync(active);
         isActive = active;
+        await AppService.SetSubscriptionStateAsync(active);
     }
 
     private void GoBack()
