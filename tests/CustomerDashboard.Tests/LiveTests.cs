@@ -3,10 +3,7 @@ using Bunit;
 using CustomerDashboard.Client.Pages;
 using CustomerDashboard.Domain.Models;
 using CustomerDashboard.Shared.Services.Interfaces;
-using CustomerDashboard.Shared.Shared;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
@@ -42,12 +39,18 @@ public class LiveTests
 
         var idToken = await app.SignInAsync();
         await TestApp.WaitUntil(() => NotificationHub.AccessToken?.EndsWith(idToken) == true);
+        // The sign-in's own prompt for push (no subscription yet) must land before the toast's click.
+        await TestApp.WaitUntil(() => app.Navigation.Uri == "http://localhost/push");
         await server.Services.GetRequiredService<IHubContext<NotificationHub>>().Clients.All.SendAsync("Notification",
             new DeviceNotification { Id = "n1", DeviceId = "d1", Message = "Pressure low" });
 
         toasts.WaitForAssertion(() => Assert.Contains("Pressure low", toasts.Find(".blazored-toast-message").TextContent));
-        toasts.Find(".blazored-toast").Click();
-        Assert.Equal("http://localhost/device/d1/notifications/n1", app.Navigation.Uri);
+        // The toast's progress bar re-renders it, so a click may meet a stale handler: click until it lands.
+        toasts.WaitForAssertion(() =>
+        {
+            toasts.Find(".blazored-toast").Click();
+            Assert.Equal("http://localhost/device/d1/notifications/n1", app.Navigation.Uri);
+        });
     }
 
     [Fact]
@@ -86,8 +89,7 @@ public class LiveTests
     {
         using var app = new TestApp();
         app.Js.Functions["window.getConnectionStatus"] = _ => true;
-        var layout = app.Render<CascadingAuthenticationState>(parameters =>
-            parameters.AddChildContent<MainLayout>(layout => layout.Add(x => x.Body, (RenderFragment)null)));
+        var layout = app.RenderLayout();
         var connectivity = app.Get<IConnectivityService>();
         Assert.Empty(layout.FindAll(".offline"));
 

@@ -1,11 +1,8 @@
-using System.Globalization;
 using Bunit;
 using CustomerDashboard.Client;
 using CustomerDashboard.Client.Pages;
 using CustomerDashboard.Domain.Models;
 using CustomerDashboard.Shared.Services.Interfaces;
-using CustomerDashboard.Shared.Shared;
-using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 
 namespace CustomerDashboard.Tests;
@@ -93,8 +90,7 @@ public class SignInTests
     {
         using var app = new TestApp();
         await app.SignInAsync();
-        var layout = app.Render<CascadingAuthenticationState>(parameters =>
-            parameters.AddChildContent<MainLayout>(layout => layout.Add(x => x.Body, (RenderFragment)null)));
+        var layout = app.RenderLayout();
 
         Assert.Equal("Ann", layout.Find(".user-name").TextContent);
         layout.FindAll("button").Single(x => x.TextContent == "Edit profile").Click();

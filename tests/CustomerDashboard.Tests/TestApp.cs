@@ -10,6 +10,7 @@ using CustomerDashboard.Client.Services;
 using CustomerDashboard.Client.Services.Interfaces;
 using CustomerDashboard.Shared.Services;
 using CustomerDashboard.Shared.Services.Interfaces;
+using CustomerDashboard.Shared.Shared;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Configuration;
@@ -50,6 +51,11 @@ public class TestApp : BunitContext
         Services.AddLocalization(options => options.ResourcesPath = "Resources");
         Services.AddSingleton<IJSRuntime>(Js);
     }
+
+    /// <summary>MainLayout with an empty body, under the authentication state as App.razor gives it.</summary>
+    public IRenderedComponent<CascadingAuthenticationState> RenderLayout() =>
+        Render<CascadingAuthenticationState>(parameters =>
+            parameters.AddChildContent<MainLayout>(layout => layout.Add(x => x.Body, (RenderFragment)null)));
 
     public NavigationManager Navigation => Services.GetRequiredService<NavigationManager>();
     public T Get<T>() => Services.GetRequiredService<T>();
