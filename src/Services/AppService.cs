@@ -61,27 +61,35 @@ public class AppService : IAppService
     }
 
     /// <summary>
-    /// async void because it is an event handler; exceptions here are not observed by the caller.
+    /// async void because it is an event handler; exceptions here are not observed by the caller,
+    /// so they are logged here.
     /// </summary>
     private async void OnUserServiceUserAuthenticated(User user)
     {
-        var clientSettings = await GetClientSettingsAsync();
-        // The stored enabled flag is only overwritten when the server reports an existing
-        // subscription, so a fresh device keeps its default.
-        if (clientSettings is {PushSubscriptionExists: true})
+        try
         {
-            localStorageService.SetItem(PushNotificationsEnableKey, clientSettings.PushSubscriptionActive);
+            var clientSettings = await GetClientSettingsAsync();
+            // The stored enabled flag is only overwritten when the server reports an existing
+            // subscription, so a fresh device keeps its default.
+            if (clientSettings is {PushSubscriptionExists: true})
+            {
+                localStorageService.SetItem(PushNotificationsEnableKey, clientSettings.PushSubscriptionActive);
+            }
+
+            logger.LogDebug("Let's check for push notifications.");
+            // The public key must be loaded before CheckPushNotificationsAsync, since the JS
+            // subscription calls pass it along.
+            await ObtainPublicKeyAsync();
+            await ObtainInstrumentationKeyAsync();
+            await CheckPushNotificationsAsync();
+
+            if (!string.IsNullOrWhiteSpace(instrumentationKey))
+                await appInsightsService.InitializeAsync(instrumentationKey, user.Email, user.CustomerId);
         }
-
-        logger.LogDebug("Let's check for push notifications.");
-        // The public key must be loaded before CheckPushNotificationsAsync, since the JS
-        // subscription calls pass it along.
-        await ObtainPublicKeyAsync();
-        await ObtainInstrumentationKeyAsync();
-        await CheckPushNotificationsAsync();
-
-        if (!string.IsNullOrWhiteSpace(instrumentationKey))
-            await appInsightsService.InitializeAsync(instrumentationKey, user.Email, user.CustomerId);
+        catch (Exception e)
+        {
+            logger.LogError(e, "Push and telemetry setup after sign-in failed.");
+        }
     }
 
     private string GetClientId()

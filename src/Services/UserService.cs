@@ -42,11 +42,19 @@ public class UserService : IUserService
     }
 
     /// <summary>
-    /// async void is required by the event signature; the work is delegated to a Task method.
+    /// async void is required by the event signature; the work is delegated to a Task method, and
+    /// its exceptions are logged here, since no caller observes them.
     /// </summary>
     private async void AuthenticationStateProviderOnAuthenticationStateChanged(Task<AuthenticationState> task)
     {
-        await AuthenticationStateProvider_AuthenticationStateChanged(task);
+        try
+        {
+            await AuthenticationStateProvider_AuthenticationStateChanged(task);
+        }
+        catch (Exception e)
+        {
+            logger.LogError(e, "Handling the authentication state change failed.");
+        }
     }
 
     private async Task AuthenticationStateProvider_AuthenticationStateChanged(Task<AuthenticationState> task)
@@ -67,6 +75,7 @@ public class UserService : IUserService
         else
         {
             isUserAuthenticated = false;
+            currentUser = null;
             // Credentials are cleared before subscribers are told, so a redirect to login cannot
             // reuse them.
             apiClient.ClearCredentials();
@@ -99,7 +108,7 @@ public class UserService : IUserService
     }
 
     /// <summary>
-    /// The cached user is returned without rechecking state, so it stays set until replaced.
+    /// The cached user is returned without rechecking state, so it stays set until the user signs out.
     /// </summary>
     public async Task<User> GetUserAsync()
     {
@@ -172,8 +181,8 @@ public class UserService : IUserService
     {
         logger.LogTrace("Parse user: {json}",
             string.Join(',', principal.Claims.Select(x => $"{x.Type}={x.Value}")));
-        // ToDictionary throws if two claims share a type.
-        return User.Parse(principal.Claims.ToDictionary(claim => claim.Type, claim => claim.Value));
+        // The first claim of each type is kept, as a dictionary holds one value a type.
+        return User.Parse(principal.Claims.DistinctBy(claim => claim.Type).ToDictionary(claim => claim.Type, claim => claim.Value));
     }
 
     public async Task<string> GetCultureAsync()

@@ -1,3 +1,5 @@
+using System.Buffers.Text;
+using System.Text;
 using Bunit;
 using CustomerDashboard.Client;
 using CustomerDashboard.Client.Pages;
@@ -23,6 +25,37 @@ public class SignInTests
         var post = app.Http.Requests.Single(x => x.Url == "/api/Users");
         Assert.Contains("\"name\":\"Ann\"", post.Body);
         Assert.Equal($"Bearer {idToken}", post.Authorization);
+    }
+
+    [Fact]
+    public async Task Start_WithTwoClaimsOfOneType_StillAnnouncesTheUser()
+    {
+        using var app = new TestApp();
+        User authenticated = null;
+        app.Get<IUserService>().UserAuthenticated += user => authenticated = user;
+        var token = TestApp.Token(TimeSpan.FromHours(1)).Split('.');
+        var payload = $"{{\"role\":\"a\",\"role\":\"b\",{Encoding.UTF8.GetString(Base64Url.DecodeFromChars(token[1]))[1..]}";
+
+        await app.SignInAsync(idToken: $"{token[0]}.{Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payload))}.");
+
+        await TestApp.WaitUntil(() => authenticated?.Name == "Ann");
+    }
+
+    [Theory]
+    [InlineData("/api/Users")]
+    [InlineData("/api/users/clientSettings/browser1")]
+    public async Task Start_WhenTheApiFails_KeepsRunningAndSignedIn(string failingPath)
+    {
+        using var app = new TestApp();
+        app.Js.Storage["client"] = "browser1";
+        app.Http.Responses[failingPath] = new HttpRequestException("offline");
+
+        // Off the test's own context, as in the browser, an exception that escapes an async void handler ends the process.
+        await Task.Run(() => app.SignInAsync());
+
+        await TestApp.WaitUntil(() => app.Http.Requests.Any(x => x.Url == failingPath));
+        await Task.Delay(200);
+        Assert.True(app.Get<IUserService>().IsUserAuthenticated());
     }
 
     [Fact]
@@ -83,6 +116,23 @@ public class SignInTests
 
         Assert.False(app.Js.Storage.ContainsKey("auth-ticket"));
         await TestApp.WaitUntil(() => app.Navigation.Uri == "http://localhost/login");
+    }
+
+    [Fact]
+    public async Task SignInAfterSignOut_AnnouncesTheNewUser()
+    {
+        using var app = new TestApp();
+        var userService = app.Get<IUserService>();
+        string announced = null;
+        userService.UserAuthenticated += user => announced = user.Name;
+        await app.SignInAsync();
+        await TestApp.WaitUntil(() => announced == "Ann");
+        await userService.SignOutAsync();
+
+        await app.SignInAsync(idToken: TestApp.Token(TimeSpan.FromHours(1), "Bob"));
+
+        await TestApp.WaitUntil(() => announced == "Bob");
+        Assert.Equal("Bob", (await userService.GetUserAsync()).Name);
     }
 
     [Fact]

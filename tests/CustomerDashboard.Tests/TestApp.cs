@@ -60,10 +60,10 @@ public class TestApp : BunitContext
     public NavigationManager Navigation => Services.GetRequiredService<NavigationManager>();
     public T Get<T>() => Services.GetRequiredService<T>();
 
-    /// <summary>Stores a ticket for Ann of customer c1 and restores it as Program.cs does at start.</summary>
-    public async Task<string> SignInAsync(TimeSpan? validFor = null)
+    /// <summary>Stores a ticket, by default Ann's of customer c1, and restores it as Program.cs does at start.</summary>
+    public async Task<string> SignInAsync(TimeSpan? validFor = null, string idToken = null)
     {
-        var idToken = Token(validFor ?? TimeSpan.FromHours(1));
+        idToken ??= Token(validFor ?? TimeSpan.FromHours(1));
         Js.Storage["auth-ticket"] = JsonSerializer.Serialize(new { IdToken = idToken });
         Js.Storage.TryAdd("locale", "en");
         Get<IAppService>();
@@ -115,7 +115,7 @@ public class FakeJs : IJSInProcessRuntime
         InvokeAsync<TValue>(identifier, args);
 }
 
-/// <summary>The API: records each request and answers with the JSON of <see cref="Responses"/>, else null.</summary>
+/// <summary>The API: records each request and answers with the JSON of <see cref="Responses"/>, else null; an exception there is thrown.</summary>
 public class FakeHttp : HttpMessageHandler
 {
     public record Request(string Method, string Url, string Body, string Authorization);
@@ -128,6 +128,8 @@ public class FakeHttp : HttpMessageHandler
         var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
         Requests.Add(new Request(request.Method.Method, request.RequestUri!.PathAndQuery, body,
             request.Headers.Authorization?.ToString()));
+        if (Responses.GetValueOrDefault(request.RequestUri.AbsolutePath) is Exception exception)
+            throw exception;
         return new HttpResponseMessage(HttpStatusCode.OK)
         {
             Content = new StringContent(JsonSerializer.Serialize(Responses.GetValueOrDefault(request.RequestUri.AbsolutePath)),
