@@ -128,11 +128,12 @@ public class FakeHttp : HttpMessageHandler
         var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
         Requests.Add(new Request(request.Method.Method, request.RequestUri!.PathAndQuery, body,
             request.Headers.Authorization?.ToString()));
-        if (Responses.GetValueOrDefault(request.RequestUri.AbsolutePath) is Exception exception)
+        var response = Responses.GetValueOrDefault(request.RequestUri.AbsolutePath);
+        if (response is Exception exception)
             throw exception;
         return new HttpResponseMessage(HttpStatusCode.OK)
         {
-            Content = new StringContent(JsonSerializer.Serialize(Responses.GetValueOrDefault(request.RequestUri.AbsolutePath)),
+            Content = new StringContent(JsonSerializer.Serialize(response),
                 Encoding.UTF8, "application/json")
         };
     }
