@@ -73,9 +73,9 @@ public class Program
 
         // These services are resolved once before the app runs so their instances exist at
         // startup. The resolved values themselves are discarded.
-        var _ = host.Services.GetRequiredService<IAppService>();
-        var __ = host.Services.GetRequiredService<IHubClient>();
-        var ___ = host.Services.GetRequiredService<INotificationService>();
+        _ = host.Services.GetRequiredService<IAppService>();
+        _ = host.Services.GetRequiredService<IHubClient>();
+        _ = host.Services.GetRequiredService<INotificationService>();
         var apiClient = host.Services.GetService<IApiClient>();
         var userService = host.Services.GetRequiredService<IUserService>();
 
