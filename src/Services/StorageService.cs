@@ -13,7 +13,7 @@ namespace CustomerDashboard.Client.Services;
 public class StorageService : IStorageService
 {
     private const string AuthTicketKey = "auth-ticket";
-    private const string Culture = "locale";
+    private const string CultureKey = "locale";
     private readonly ILogger<StorageService> logger;
     private readonly ILocalStorageService localStorage;
     private readonly ISyncLocalStorageService localSyncStorageService;
@@ -57,12 +57,12 @@ public class StorageService : IStorageService
 
     public async Task SaveCultureAsync(string culture)
     {
-        await localStorage.SetItemAsStringAsync(Culture, culture);
+        await localStorage.SetItemAsStringAsync(CultureKey, culture);
     }
 
     public async Task<string> GetCultureAsync()
     {
-        return await localStorage.GetItemAsStringAsync(Culture);
+        return await localStorage.GetItemAsStringAsync(CultureKey);
     }
 
     #endregion
@@ -124,12 +124,12 @@ public class StorageService : IStorageService
 
     public void SaveCulture(string culture)
     {
-        localSyncStorageService.SetItemAsString(Culture, culture);
+        localSyncStorageService.SetItemAsString(CultureKey, culture);
     }
 
     public string GetCulture()
     {
-        return localSyncStorageService.GetItemAsString(Culture);
+        return localSyncStorageService.GetItemAsString(CultureKey);
     }
 
     /// <summary>
